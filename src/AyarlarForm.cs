@@ -386,7 +386,7 @@ namespace DersProgrami
                         if (improvementService.TryUndo("ogrenciler", out var payload, out var reason))
                         {
                             var path = dataService.GetDataPath("ogrenciler.json");
-                            dataService.WriteFileAtomic(path, payload, writeBackup: true);
+                            dataService.WriteFileAtomic(path, payload, backupBeforeOverwrite: true);
                             MessageBox.Show("Undo uygulandı: " + reason, "Operasyon", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }
                         else

@@ -186,6 +186,7 @@ namespace DersProgrami.Models
         /// </summary>
         public List<string> Lessons { get; set; }
         public int StudentCount { get; set; }
+        public string GradeLevel { get; set; }
     }
 
     public class DutySchedule
@@ -239,6 +240,8 @@ namespace DersProgrami.Models
         public List<string> AssignedClasses { get; set; } = new List<string>();
         public string BlockPattern { get; set; } = string.Empty;
         public bool IsNonSplittableBlock { get; set; }
+        public string Section { get; set; }
+        public int DefaultDurationMinutes { get; set; } = 40;
 
         public bool IsDistributionValid()
         {

@@ -426,14 +426,15 @@ namespace DersProgrami.Services
         private static string GenerateSalt()
         {
             var saltBytes = new byte[SaltSize];
-            RandomNumberGenerator.Fill(saltBytes);
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(saltBytes);
             return Convert.ToBase64String(saltBytes);
         }
 
         private static string HashPassword(string password, string saltBase64)
         {
             byte[] salt = Convert.FromBase64String(saltBase64);
-            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, salt, HashIterations, HashAlgorithmName.SHA256, HashSize);
+            using var pbkdf2 = new Rfc2898DeriveBytes(password ?? string.Empty, salt, HashIterations, HashAlgorithmName.SHA256);
+            byte[] hash = pbkdf2.GetBytes(HashSize);
             return Convert.ToBase64String(hash);
         }
 

@@ -362,8 +362,8 @@ namespace DersProgrami.Services
                     return new UpdateDownloadResult { Success = false, Message = $"Paket indirilemedi: {(int)response.StatusCode} {response.ReasonPhrase}" };
                 }
 
-                await using (var network = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
-                await using (var file = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (var network = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
+                using (var file = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     await network.CopyToAsync(file, 81920, cancellationToken).ConfigureAwait(false);
                 }

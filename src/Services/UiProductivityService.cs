@@ -109,7 +109,6 @@ public static class UiProductivityService
             Dock = DockStyle.Top,
             Height = 28,
             Font = font,
-            PlaceholderText = "Listede ara...",
             Margin = new Padding(0, 0, 0, 4)
         };
 

@@ -1,0 +1,8 @@
+namespace DersProgrami.Models
+{
+    public class Teacher
+    {
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+    }
+}

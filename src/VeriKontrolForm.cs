@@ -1,0 +1,7 @@
+namespace DersProgrami
+{
+    // Placeholder until its issue is done.
+    public class VeriKontrolForm : Form
+    {
+    }
+}
