@@ -1101,7 +1101,7 @@ namespace DersProgrami
             public Action? Handler { get; set; }
         }
 
-        private class TumVeriler
+        internal class TumVeriler
         {
             public List<Teacher>? Teachers { get; set; }
             public List<ClassRoom>? Classes { get; set; }
