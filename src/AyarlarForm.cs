@@ -64,7 +64,11 @@ namespace DersProgrami
             cardHost.Controls.Add(CreateSettingsCard("Görünüm ve Tema", "Tema rengi, koyu mod ve varsayılan görünüme dönüş işlemleri.", "Tema", () => OpenAppearanceCenter()));
             cardHost.Controls.Add(CreateSettingsCard("Yazı ve Ölçek", "Yazı tipi penceresi, hızlı büyüt-küçült ve varsayılan tipografi.", "Tipografi", () => OpenTypographyCenter()));
             cardHost.Controls.Add(CreateSettingsCard("Lisans ve Güncelleme", "Lisans yönetimi ve güncelleme denetimi.", "Sistem", () => OpenLicenseUpdateCenter()));
-            cardHost.Controls.Add(CreateSettingsCard("Hakkında", "Program amacı, sürüm ve temel destek bilgilendirmesi.", "Bilgi", () => { var about = new HakkindaForm(); about.ShowDialog(this); }));
+            cardHost.Controls.Add(CreateSettingsCard("Operasyon Merkezi", "Rol, öğrenci draftları, geri alma, yedek doğrulama ve audit kayıtları.", "Operasyon", () => OpenOperationalCenter()));
+            cardHost.Controls.Add(CreateSettingsCard("Raporlama Merkezi", "Standart rapor paketi üretimi ve rapor klasörü.", "Rapor", () => OpenReportingCenter()));
+            cardHost.Controls.Add(CreateSettingsCard("Performans Merkezi", "Performans özeti, operasyon dashboard, metrikler ve büyük veri ayarı.", "Performans", () => OpenPerformanceCenter()));
+            cardHost.Controls.Add(CreateSettingsCard("Erişilebilirlik ve Onboarding", "Erişilebilirlik kontrol listesi, onboarding ve dashboard anahtarları.", "Erişim", () => OpenAccessibilityOpsCenter()));
+            cardHost.Controls.Add(CreateSettingsCard("Hakkında", "Program amacı, sürüm ve temel destek bilgilendirmesi.", "Bilgi", () => OpenAboutSupportCenter()));
 
             scrollHost.Controls.Add(cardHost, 0, 0);
             rootPanel.Controls.Add(scrollHost);
@@ -880,7 +884,7 @@ namespace DersProgrami
 
             MessageBox.Show("Veriler başarıyla yüklendi.", "Bilgi", MessageBoxButtons.OK, MessageBoxIcon.Information);
             ApplyTheme(dataService.AppSettings.GetThemeBackColor());
-            if (FindForm() is AnaForm anaForm)
+            if (ParentForm is AnaForm anaForm)
             {
                 anaForm.RefreshCurrentPanel();
             }
@@ -979,7 +983,7 @@ namespace DersProgrami
                 StyleCard(card, settings);
             }
 
-            (FindForm() as AnaForm)?.ApplyTheme(baseColor);
+            (ParentForm as AnaForm)?.ApplyTheme(baseColor);
         }
 
         private void StyleCard(Panel? card, AppSettings settings)
