@@ -70,7 +70,7 @@ namespace DersProgrami
             {
                 Text = "X = ders yok, hücreden ders seç. Aynı gün aynı derslik tekrar eklenemez.",
                 Left = 20,
-                Top = 720,
+                Top = 625,
                 Width = 750,
                 Font = new Font("Segoe UI", 8F, FontStyle.Regular)
             };
@@ -79,8 +79,8 @@ namespace DersProgrami
             {
                 Text = "Planı Oluştur & Yerleştir",
                 Left = 650,
-                Top = 718,
-                Width = 150,
+                Top = 620,
+                Width = 220,
                 Height = 28,
                 BackColor = Color.FromArgb(124, 196, 160),
                 ForeColor = Color.White,
@@ -175,10 +175,10 @@ namespace DersProgrami
             Dictionary<(string RoomName, int SlotIndex), ComboBox> gridDictionary = new Dictionary<(string RoomName, int SlotIndex), ComboBox>();
             DataGridView gridPlacement = new DataGridView
             {
-                Left = 20,
-                Top = 100,
-                Width = 860,
-                Height = 580,
+                Left = 290,
+                Top = 72,
+                Width = 590,
+                Height = 540,
                 AllowUserToAddRows = false,
                 AllowUserToDeleteRows = false,
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
@@ -319,8 +319,8 @@ namespace DersProgrami
                     // The ComboBoxes float over the grid instead of being cells. Their position is
                     // computed from column width and the current scroll offsets, so it has to be
                     // recomputed whenever the grid scrolls or resizes.
-                    cmbSlot.Left = gridPlacement.Columns[slotIndex + 1].Width * (slotIndex + 1) - gridPlacement.HorizontalScrollingOffset + 2;
-                    cmbSlot.Top = gridPlacement.RowTemplate.Height * roomIndex - gridPlacement.VerticalScrollingOffset + 1;
+                    cmbSlot.Left = gridPlacement.RowHeadersWidth + gridPlacement.Columns[0].Width + gridPlacement.Columns[slotIndex + 1].Width * slotIndex - gridPlacement.HorizontalScrollingOffset + 2;
+                    cmbSlot.Top = gridPlacement.ColumnHeadersHeight + gridPlacement.RowTemplate.Height * roomIndex - gridPlacement.VerticalScrollingOffset + 1;
                     cmbSlot.Anchor = AnchorStyles.Top | AnchorStyles.Left;
                 }
             }
@@ -332,7 +332,7 @@ namespace DersProgrami
                 // set at creation.
                 foreach (var ((_, colIndex), cmb) in gridDictionary)
                 {
-                    cmb.Left = gridPlacement.Columns[colIndex + 1].Width * (colIndex + 1) - gridPlacement.HorizontalScrollingOffset + 2;
+                    cmb.Left = gridPlacement.RowHeadersWidth + gridPlacement.Columns[0].Width + gridPlacement.Columns[colIndex + 1].Width * colIndex - gridPlacement.HorizontalScrollingOffset + 2;
                 }
             };
 
@@ -340,7 +340,7 @@ namespace DersProgrami
             {
                 foreach (var ((_, colIndex), cmb) in gridDictionary)
                 {
-                    cmb.Left = gridPlacement.Columns[colIndex + 1].Width * (colIndex + 1) - gridPlacement.HorizontalScrollingOffset + 2;
+                    cmb.Left = gridPlacement.RowHeadersWidth + gridPlacement.Columns[0].Width + gridPlacement.Columns[colIndex + 1].Width * colIndex - gridPlacement.HorizontalScrollingOffset + 2;
                 }
             };
 
