@@ -1,5 +1,4 @@
 using System.Reflection;
-using DersProgrami.Models;
 using DersProgrami.Plugins;
 using DersProgrami.Services;
 
@@ -196,17 +195,7 @@ namespace DersProgrami
 
         internal SnapshotMetadata CreateSnapshot(string label)
         {
-            var data = new AyarlarForm.TumVeriler
-            {
-                Teachers = dataService.Teachers,
-                Classes = dataService.Classes,
-                Lessons = dataService.Lessons,
-                Students = dataService.Students,
-                Duties = dataService.Duties,
-                SchoolInfo = dataService.SchoolInfo,
-                AppSettings = dataService.AppSettings
-            };
-            return SnapshotService.CreateJsonSnapshot(null, label, data);
+            return SnapshotService.CreateJsonSnapshot(null, label, AyarlarForm.CollectAllData(dataService));
         }
 
         private void RestoreSnapshotWithConfirm(string filePath)
@@ -225,18 +214,10 @@ namespace DersProgrami
         internal void RestoreSnapshot(string filePath)
         {
             var data = SnapshotService.LoadSnapshot<AyarlarForm.TumVeriler>(filePath);
-            if (data == null)
+            if (data != null)
             {
-                return;
+                AyarlarForm.ApplyAllData(dataService, data);
             }
-
-            dataService.Teachers = data.Teachers ?? new List<Teacher>();
-            dataService.Classes = data.Classes ?? new List<ClassRoom>();
-            dataService.Lessons = data.Lessons ?? new List<Lesson>();
-            dataService.Students = data.Students ?? new List<Student>();
-            dataService.Duties = data.Duties ?? new List<DutySchedule>();
-            if (data.SchoolInfo != null) dataService.SchoolInfo = data.SchoolInfo;
-            if (data.AppSettings != null) dataService.AppSettings = data.AppSettings;
         }
 
         /// <summary>Every public IPlugin implementation in the DLLs of the folder; a DLL that does not load is skipped.</summary>

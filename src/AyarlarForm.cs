@@ -806,16 +806,7 @@ namespace DersProgrami
                 return;
             }
 
-            var payload = new TumVeriler
-            {
-                Teachers = dataService.Teachers,
-                Classes = dataService.Classes,
-                Lessons = dataService.Lessons,
-                Students = dataService.Students,
-                Duties = dataService.Duties,
-                SchoolInfo = dataService.SchoolInfo,
-                AppSettings = dataService.AppSettings
-            };
+            var payload = CollectAllData(dataService);
 
             var secureEnvelope = BuildSecureExportEnvelope(payload);
             var json = JsonSerializer.Serialize(secureEnvelope, new JsonSerializerOptions
@@ -874,13 +865,7 @@ namespace DersProgrami
                 return;
             }
 
-            dataService.Teachers = data.Teachers ?? new List<Teacher>();
-            dataService.Classes = data.Classes ?? new List<ClassRoom>();
-            dataService.Lessons = data.Lessons ?? new List<Lesson>();
-            dataService.Students = data.Students ?? new List<Student>();
-            dataService.Duties = data.Duties ?? new List<DutySchedule>();
-            if (data.SchoolInfo != null) dataService.SchoolInfo = data.SchoolInfo;
-            if (data.AppSettings != null) dataService.AppSettings = data.AppSettings;
+            ApplyAllData(dataService, data);
 
             MessageBox.Show("Veriler başarıyla yüklendi.", "Bilgi", MessageBoxButtons.OK, MessageBoxIcon.Information);
             ApplyTheme(dataService.AppSettings.GetThemeBackColor());
@@ -888,6 +873,32 @@ namespace DersProgrami
             {
                 anaForm.RefreshCurrentPanel();
             }
+        }
+
+        /// <summary>All data as one export, also used for snapshots by the main window.</summary>
+        internal static TumVeriler CollectAllData(DataService dataService)
+        {
+            return new TumVeriler
+            {
+                Teachers = dataService.Teachers,
+                Classes = dataService.Classes,
+                Lessons = dataService.Lessons,
+                Students = dataService.Students,
+                Duties = dataService.Duties,
+                SchoolInfo = dataService.SchoolInfo,
+                AppSettings = dataService.AppSettings
+            };
+        }
+
+        internal static void ApplyAllData(DataService dataService, TumVeriler data)
+        {
+            dataService.Teachers = data.Teachers ?? new List<Teacher>();
+            dataService.Classes = data.Classes ?? new List<ClassRoom>();
+            dataService.Lessons = data.Lessons ?? new List<Lesson>();
+            dataService.Students = data.Students ?? new List<Student>();
+            dataService.Duties = data.Duties ?? new List<DutySchedule>();
+            if (data.SchoolInfo != null) dataService.SchoolInfo = data.SchoolInfo;
+            if (data.AppSettings != null) dataService.AppSettings = data.AppSettings;
         }
 
         private static SecureExportEnvelope BuildSecureExportEnvelope(TumVeriler data)
