@@ -28,7 +28,7 @@ namespace DersProgrami.Services
                 }
 
                 // sınıfa atanmış dersleri al
-                var assignedLessons = lessons.Where(l => cls.Lessons.Contains(l.Name)).ToList();
+                var assignedLessons = lessons.Where(l => cls.Lessons?.Contains(l.Name) == true).ToList();
                 // A class with no lessons still gets all five empty day lists, so callers can
                 // index any weekday without a missing-key check.
                 if (assignedLessons.Count == 0)
