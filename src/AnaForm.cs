@@ -17,7 +17,6 @@ namespace DersProgrami
         private readonly ToolStripStatusLabel lblHelp = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         private readonly ToolStripStatusLabel lblSuggestion = new();
         private readonly StatusStrip statusBar = new();
-        private Form currentModule;
         private Func<Form> currentFactory;
         private string currentHelpKey = string.Empty;
 
@@ -153,7 +152,6 @@ namespace DersProgrami
 
             moduleHost.Controls.Add(module);
             moduleHost.ResumeLayout();
-            currentModule = module;
             currentFactory = factory;
             module.Show();
             ApplyTheme(BackColor);
