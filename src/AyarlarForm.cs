@@ -734,6 +734,7 @@ namespace DersProgrami
             settings.FontSize = Math.Max(8, Math.Min(24, settings.FontSize + delta));
             dataService.AppSettings = settings;
             Font = new Font(settings.FontFamily, settings.FontSize, settings.GetFontStyle());
+            Application.OpenForms.OfType<AnaForm>().FirstOrDefault()?.ApplyTheme(settings.GetThemeBackColor());
             MessageBox.Show($"Yeni yazı boyutu: {settings.FontSize:0.0}", "Tipografi", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
@@ -745,6 +746,7 @@ namespace DersProgrami
             settings.SetFontStyle(FontStyle.Regular);
             dataService.AppSettings = settings;
             Font = new Font(settings.FontFamily, settings.FontSize, settings.GetFontStyle());
+            Application.OpenForms.OfType<AnaForm>().FirstOrDefault()?.ApplyTheme(settings.GetThemeBackColor());
             MessageBox.Show("Yazı ayarları varsayılana döndü.", "Tipografi", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

@@ -41,29 +41,29 @@ namespace DersProgrami
             examRoomCapacities = ReadDataFile<List<ExamRoomCapacity>>(ExamRoomsFileName);
             savedPlacements = ReadDataFile<Dictionary<string, List<ExamSeatPlan>>>(PlacementsFileName);
 
-            Label Caption(string text, int left, int top) => new Label { Text = text, Left = left, Top = top + 3, AutoSize = true };
-
-            var topPanel = new Panel { Dock = DockStyle.Top, Height = 80 };
-            dtpSinavTarihi = new DateTimePicker { Left = 95, Top = 10, Width = 120, Format = DateTimePickerFormat.Short };
-            cmbSinavBasaSaat = new ComboBox { Left = 345, Top = 10, Width = 150 };
+            // Two rows that place each control after the previous one, so captions keep their whole text at any font size.
+            Label Caption(string text) => new Label { Text = text, AutoSize = true, Margin = new Padding(12, 6, 3, 0) };
+            var topPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, WrapContents = false, Padding = new Padding(0, 6, 0, 0) };
+            var secondRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, WrapContents = false };
+            dtpSinavTarihi = new DateTimePicker { Width = 120, Format = DateTimePickerFormat.Short };
+            cmbSinavBasaSaat = new ComboBox { Width = 150 };
             cmbSinavBasaSaat.Items.AddRange(new object[] { "09:00", "09:00, 10:30", "09:00, 10:30, 13:30" });
             cmbSinavBasaSaat.Text = "09:00, 10:30";
-            numSinavSuresi = new NumericUpDown { Left = 580, Top = 10, Width = 60, Minimum = 10, Maximum = 300, Value = 40 };
-            var cmbKelebek = new ComboBox { Left = 750, Top = 10, Width = 130, DropDownStyle = ComboBoxStyle.DropDownList };
+            numSinavSuresi = new NumericUpDown { Width = 60, Minimum = 10, Maximum = 300, Value = 40 };
+            var cmbKelebek = new ComboBox { Width = 130, DropDownStyle = ComboBoxStyle.DropDownList };
             // Same order as KelebekTuru.
             cmbKelebek.Items.AddRange(new object[] { "Standart", "Gelişmiş", "Karma", "Şubelere Göre" });
             cmbKelebek.SelectedIndex = 0;
             cmbKelebek.SelectedIndexChanged += (s, e) => seciliKelebekTuru = (KelebekTuru)cmbKelebek.SelectedIndex;
             topPanel.Controls.AddRange(new Control[]
             {
-                Caption("Sınav Tarihi:", 10, 10), dtpSinavTarihi, Caption("Başlama Saatleri:", 235, 10), cmbSinavBasaSaat,
-                Caption("Süre (dk):", 510, 10), numSinavSuresi, Caption("Kelebek Türü:", 655, 10), cmbKelebek,
-                Caption("Sınıf Düzeyleri:", 10, 45)
+                Caption("Sınav Tarihi:"), dtpSinavTarihi, Caption("Başlama Saatleri:"), cmbSinavBasaSaat,
+                Caption("Süre (dk):"), numSinavSuresi, Caption("Kelebek Türü:"), cmbKelebek
             });
-            var gradeLeft = 115;
+            secondRow.Controls.Add(Caption("Sınıf Düzeyleri:"));
             foreach (var grade in selectedGradeLevels.ToList())
             {
-                var chkGrade = new CheckBox { Text = grade, Left = gradeLeft, Top = 45, Width = 50, Checked = true };
+                var chkGrade = new CheckBox { Text = grade, AutoSize = true, Checked = true };
                 chkGrade.CheckedChanged += (s, e) =>
                 {
                     selectedGradeLevels.Remove(grade);
@@ -72,16 +72,15 @@ namespace DersProgrami
                         selectedGradeLevels.Add(grade);
                     }
                 };
-                topPanel.Controls.Add(chkGrade);
-                gradeLeft += 55;
+                secondRow.Controls.Add(chkGrade);
             }
 
-            var btnPlacement = new Button { Text = "Ders Yerleştirme", Left = 345, Top = 42, Width = 150, Height = 28 };
+            var btnPlacement = new Button { Text = "Ders Yerleştirme", Width = 150, Height = 28, Margin = new Padding(20, 3, 3, 3) };
             btnPlacement.Click += (s, e) => ListLessonPlacementWindow();
-            var btnRooms = new Button { Text = "Mekan Yönetimi", Left = 510, Top = 42, Width = 130, Height = 28 };
+            var btnRooms = new Button { Text = "Mekan Yönetimi", Width = 130, Height = 28 };
             btnRooms.Click += (s, e) => ManageExamRoomsWindow();
-            topPanel.Controls.Add(btnPlacement);
-            topPanel.Controls.Add(btnRooms);
+            secondRow.Controls.Add(btnPlacement);
+            secondRow.Controls.Add(btnRooms);
 
             // Lesson catalog: one "Ders|Sınıf|Süre" line per lesson and grade level.
             var lessonPanel = new Panel { Dock = DockStyle.Left, Width = 260, Padding = new Padding(8, 0, 8, 8) };
@@ -101,7 +100,7 @@ namespace DersProgrami
                 var txtFilter = UiProductivityService.AttachListFilter(lessonPanel, lstLessons, lstLessons.Font);
                 var favoriteRow = new Panel { Dock = DockStyle.Top, Height = 28 };
                 var cmbFavorites = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
-                var btnSaveFavorite = new Button { Dock = DockStyle.Right, Width = 90, Text = "Favori Kaydet" };
+                var btnSaveFavorite = new Button { Dock = DockStyle.Right, Width = 120, Text = "Favori Kaydet" };
                 var favorites = new Dictionary<string, string>();
                 void LoadFavorites()
                 {
@@ -177,6 +176,7 @@ namespace DersProgrami
             Controls.Add(grpDetails);
             Controls.Add(grpCalendar);
             Controls.Add(lessonPanel);
+            Controls.Add(secondRow);
             Controls.Add(topPanel);
 
             RefreshExamCalendar();

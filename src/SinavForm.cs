@@ -86,7 +86,6 @@ namespace DersProgrami
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold),
-                DialogResult = DialogResult.OK,
                 Cursor = Cursors.Hand
             };
             btnOk.FlatAppearance.BorderSize = 0;
@@ -137,6 +136,15 @@ namespace DersProgrami
                     Capacity = classRoom.StudentCount,
                     GradeLevel = (classRoom.GradeLevel ?? "Hepsi").Trim()
                 });
+            }
+
+            // Exam rooms saved in Mekan Yönetimi join the class rooms unless a room of that name is already listed.
+            foreach (ExamRoomCapacity savedRoom in examRoomCapacities.Where(r => r != null && !string.IsNullOrWhiteSpace(r.Name) && r.Capacity > 0))
+            {
+                if (!availableExamRooms.Any(r => string.Equals(r.Name, savedRoom.Name.Trim(), StringComparison.CurrentCultureIgnoreCase)))
+                {
+                    availableExamRooms.Add(new ExamRoomCapacity { Name = savedRoom.Name.Trim(), Capacity = savedRoom.Capacity, GradeLevel = (savedRoom.GradeLevel ?? "Hepsi").Trim() });
+                }
             }
 
             // Sorting by grade and then by name decides both the order of the check list and the
@@ -414,8 +422,8 @@ namespace DersProgrami
                     return;
                 }
 
-                // Class room names come from dataService.Classes. Because availableExamRooms is
-                // built from that same list, checking this box can filter out every selected room.
+                // Class room names come from dataService.Classes; only the saved exam rooms that
+                // are not class rooms pass this filter.
                 if (chkExcludeClassroomsAtPlacement.Checked)
                 {
                     HashSet<string> classRoomNames = (dataService.Classes ?? new List<ClassRoom>())
@@ -440,9 +448,9 @@ namespace DersProgrami
 
                 // Kapasite Kontrolü
                 int totalSelectedCapacity = selectedRooms.Sum(r => r.Capacity);
-                // This is the largest number of rooms that were given a lesson in any single slot,
-                // or 0 when there are none.
-                int totalStudentsForExam = selectedLessonsByLevel.Select(l => l.Value.Count).DefaultIfEmpty(0).Max();
+                // Students who take at least one of the chosen lessons (class or grade match).
+                List<Lesson> chosenLessons = selectedLessonsByLevel.SelectMany(l => l.Value.Values).ToList();
+                int totalStudentsForExam = students.Count(s => s != null && chosenLessons.Any(l => MultiLevelExamPlanner.Takes(s, l)));
 
                 if (totalStudentsForExam <= 0)
                 {

@@ -133,7 +133,7 @@ namespace DersProgrami.Services
             return result;
         }
 
-        private static bool Takes(Student student, Lesson lesson)
+        internal static bool Takes(Student student, Lesson lesson)
         {
             var section = lesson.Section?.Trim();
             return !string.IsNullOrEmpty(section)

@@ -145,6 +145,67 @@ namespace DersProgrami.Tests
         }
 
         [Fact]
+        public void PlacementWindow_WarningsKeepItOpen_CapacityCountsStudents_AndASavedExamRoomSurvivesTheClassRoomFilter()
+        {
+            TestData.Reset();
+            var dataService = DataService.Instance;
+            dataService.Classes = new List<ClassRoom> { new() { Name = "9-A", StudentCount = 3, GradeLevel = "9" }, new() { Name = "10-A", StudentCount = 1, GradeLevel = "10" } };
+            dataService.Students = Students(("9-A", 4), ("10-A", 1));
+            dataService.Lessons = new List<Lesson> { new() { Name = "Matematik", GradeLevel = "9" }, new() { Name = "Edebiyat", GradeLevel = "10" } };
+            File.WriteAllText(Path.Combine(TestData.Folder, "sinav_mekanlari.json"), "[{\"Name\":\"Spor Salonu\",\"Capacity\":50,\"GradeLevel\":\"Hepsi\"}]");
+            var earlier = Application.OpenForms.Cast<Form>().ToList();
+            using var form = new SinavForm();
+            form.Show();
+
+            // The dialog and its message boxes are modal: a timer plays the user, one step per warning.
+            var step = 0;
+            var ticks = 0;
+            var warnings = new List<string>();
+            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var open = Application.OpenForms.Cast<Form>().Except(earlier).ToList();
+                var dialog = open.FirstOrDefault(f => f.Text == "Ders Yerleştirme");
+                var message = open.FirstOrDefault(f => f != form && f != dialog && f.Visible);
+                if (++ticks > 600)
+                {
+                    open.Where(f => f != form).ToList().ForEach(f => f.Close());
+                }
+                else if (message != null)
+                {
+                    warnings.Add(message.Text);
+                    message.Close();
+                }
+                else if (dialog != null && step < 3 && warnings.Count == step)
+                {
+                    var controls = dialog.Controls.Cast<Control>().ToList();
+                    var rooms = controls.OfType<CheckedListBox>().Single();
+                    var grid = controls.OfType<DataGridView>().Single();
+                    var cells = grid.Controls.OfType<ComboBox>().ToList();
+                    var sportsHall = Enumerable.Range(0, rooms.Items.Count).Single(i => rooms.Items[i].ToString().StartsWith("Spor Salonu"));
+                    var slots = cells.Count / rooms.Items.Count;
+                    cells[sportsHall * slots].SelectedItem = "Matematik";
+                    cells[sportsHall * slots + 1].SelectedItem = "Edebiyat";
+                    // 1: class rooms only, excluded. 2: class rooms included, 4 seats for 5 students. 3: the sports hall alone.
+                    rooms.SetItemChecked(sportsHall, step == 2);
+                    controls.OfType<CheckBox>().Single().Checked = step != 1;
+                    step++;
+                    var button = controls.OfType<Button>().Single();
+                    button.BeginInvoke(new Action(button.PerformClick));
+                }
+            };
+            timer.Start();
+            TestData.Call(form, "ListLessonPlacementWindow");
+            timer.Stop();
+
+            Assert.Equal(new[] { "Mekan Filtreleme", "Kapasite Yetersiz", "Başarılı" }, warnings);
+            var plans = Field<List<ExamSeatPlan>>(form, "ExamPlans");
+            Assert.Equal(5, plans.Count);
+            Assert.All(plans, p => Assert.Equal("Spor Salonu", p.ClassRoom));
+            Assert.Equal(1, plans.Count(p => p.ExamName.EndsWith("Edebiyat - Oturum 2")));
+        }
+
+        [Fact]
         public void Placement_IsSavedAndReadBackIntoCalendarAndDetails()
         {
             TestData.Reset();
