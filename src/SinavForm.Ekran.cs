@@ -205,7 +205,7 @@ namespace DersProgrami
         /// <summary>"10-B" → "10"; a name without leading digits gives "".</summary>
         private static string ExtractGradeLevelFromRoomName(string roomName)
         {
-            return new string((roomName ?? string.Empty).Trim().TakeWhile(char.IsDigit).ToArray());
+            return MultiLevelExamPlanner.GradeOf(roomName);
         }
 
         /// <summary>"9-A - 4 (9)" → "9-A": removes the " - capacity (grade)" of a room list item.</summary>

@@ -101,7 +101,7 @@ namespace DersProgrami.Services
                                 StudentName = student.Name,
                                 StudentNumber = student.Number.ToString(),
                                 OriginalClass = student.ClassName,
-                                GradeLevel = GradeOf(student),
+                                GradeLevel = GradeOf(student.ClassName),
                                 ClassRoom = room.Name,
                                 SeatNumber = i + 1,
                                 RowNumber = i / SeatsPerRow + 1,
@@ -137,10 +137,11 @@ namespace DersProgrami.Services
         {
             var section = lesson.Section?.Trim();
             return !string.IsNullOrEmpty(section)
-                && (string.Equals(student.ClassName?.Trim(), section, StringComparison.CurrentCultureIgnoreCase) || GradeOf(student) == section);
+                && (string.Equals(student.ClassName?.Trim(), section, StringComparison.CurrentCultureIgnoreCase) || GradeOf(student.ClassName) == section);
         }
 
-        private static string GradeOf(Student student) => new string((student.ClassName ?? string.Empty).Trim().TakeWhile(char.IsDigit).ToArray());
+        /// <summary>"10-B" → "10"; a name without leading digits gives "".</summary>
+        internal static string GradeOf(string className) => new string((className ?? string.Empty).Trim().TakeWhile(char.IsDigit).ToArray());
 
         private static string LessonKey(Lesson lesson) => $"{lesson.Name?.Trim()}|{lesson.Section?.Trim()}";
 
