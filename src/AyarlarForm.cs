@@ -170,6 +170,14 @@ namespace DersProgrami
 
             void AnimateCard(bool hover)
             {
+                if (!hover)
+                {
+                    // Leaving restores the colours of the current theme, light or dark.
+                    StyleCard(card, dataService.AppSettings);
+                    lblOpenHint.Text = "Kartı aç  >";
+                    return;
+                }
+
                 card.BackColor = hover ? Color.FromArgb(112, 174, 232) : Color.FromArgb(160, 198, 232);
                 surface.BackColor = hover ? Color.FromArgb(230, 242, 255) : Color.FromArgb(241, 248, 255);
                 accent.BackColor = hover ? Color.FromArgb(15, 112, 204) : Color.FromArgb(58, 136, 214);
@@ -184,10 +192,15 @@ namespace DersProgrami
             content.MouseEnter += (_, _) => AnimateCard(true);
             content.MouseLeave += (_, _) => AnimateCard(false);
             badgeHost.MouseEnter += (_, _) => AnimateCard(true);
+            badgeHost.MouseLeave += (_, _) => AnimateCard(false);
             lblBadge.MouseEnter += (_, _) => AnimateCard(true);
+            lblBadge.MouseLeave += (_, _) => AnimateCard(false);
             lblTitle.MouseEnter += (_, _) => AnimateCard(true);
+            lblTitle.MouseLeave += (_, _) => AnimateCard(false);
             lblDescription.MouseEnter += (_, _) => AnimateCard(true);
+            lblDescription.MouseLeave += (_, _) => AnimateCard(false);
             lblOpenHint.MouseEnter += (_, _) => AnimateCard(true);
+            lblOpenHint.MouseLeave += (_, _) => AnimateCard(false);
 
             void OpenCard(object? sender, EventArgs e) => onClick?.Invoke();
             card.Click += OpenCard;
@@ -444,7 +457,7 @@ namespace DersProgrami
                     Description = "Kayıtlar arası bağlantı ve bütünlük kontrollerini açar.",
                     Handler = () =>
                     {
-                        var form = new VeriKontrolForm();
+                        using var form = new VeriKontrolForm();
                         form.ShowDialog(this);
                     }
                 },
@@ -454,7 +467,7 @@ namespace DersProgrami
                     Description = "Veri seti üzerinde test ekranını açar.",
                     Handler = () =>
                     {
-                        var form = new TestForm();
+                        using var form = new TestForm();
                         form.ShowDialog(this);
                     }
                 }
@@ -495,7 +508,7 @@ namespace DersProgrami
                     Description = "Güncelleme yönetim ekranını açar.",
                     Handler = () =>
                     {
-                        var form = new GuncellemeForm();
+                        using var form = new GuncellemeForm();
                         form.ShowDialog(this);
                     }
                 },
@@ -505,7 +518,7 @@ namespace DersProgrami
                     Description = "Lisans anahtarı giriş ekranını açar.",
                     Handler = () =>
                     {
-                        var form = new LisansForm(false);
+                        using var form = new LisansForm(false);
                         form.ShowDialog(this);
                     }
                 }
@@ -656,7 +669,7 @@ namespace DersProgrami
                     Description = "Uygulama hakkında genel bilgilere ulaşın.",
                     Handler = () =>
                     {
-                        var about = new HakkindaForm();
+                        using var about = new HakkindaForm();
                         about.ShowDialog(this);
                     }
                 },

@@ -9,7 +9,6 @@ namespace DersProgrami
 {
     public partial class SinavForm
     {
-        private const int BREAK_MINUTES_BETWEEN_EXAMS = 10;
         private const string ExamRoomsFileName = "sinav_mekanlari.json";
         private const string PlacementsFileName = "sinav_yerlesimleri.json";
         private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };

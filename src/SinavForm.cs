@@ -28,7 +28,7 @@ namespace DersProgrami
         /// </summary>
         private void ListLessonPlacementWindow()
         {
-            Form dialog = new Form
+            using Form dialog = new Form
             {
                 Text = "Ders Yerleştirme",
                 Width = 900,
@@ -228,13 +228,11 @@ namespace DersProgrami
                 // Slots cycle through the start times, and dayOffset counts completed cycles. With
                 // 3 start times, slot 4 uses the second start time on day 2.
                 TimeSpan startTime = startTimes[slotIndex % startTimes.Count];
-                int totalSlotMinutes = examDurationMinutes + BREAK_MINUTES_BETWEEN_EXAMS;
                 int dayOffset = slotIndex / startTimes.Count;
                 
-                // Each later day moves the start by one exam length plus
-                // BREAK_MINUTES_BETWEEN_EXAMS per day of offset. The modulo keeps the time inside
-                // one day, so a value of 1500 minutes wraps to 60 and shows as 01:00.
-                int plannedTotalMinutes = ((int)startTime.TotalMinutes + (totalSlotMinutes * dayOffset)) % totalMinutes;
+                // Every day repeats the same start times. The modulo keeps the time inside one
+                // day, so a value of 1500 minutes wraps to 60 and shows as 01:00.
+                int plannedTotalMinutes = (int)startTime.TotalMinutes % totalMinutes;
                 // The end time wraps past midnight the same way, so an end label can read earlier
                 // than its start.
                 int endTotalMinutes = (plannedTotalMinutes + examDurationMinutes) % totalMinutes;
@@ -336,11 +334,10 @@ namespace DersProgrami
             // Grid scroll/resize olayında ComboBox'ların da kaymasını sağla
             gridPlacement.Scroll += (s, e) =>
             {
-                // Only Left is recomputed on scroll, so vertical scrolling leaves Top at the value
-                // set at creation.
-                foreach (var ((_, colIndex), cmb) in gridDictionary)
+                foreach (var ((roomName, colIndex), cmb) in gridDictionary)
                 {
                     cmb.Left = gridPlacement.RowHeadersWidth + gridPlacement.Columns[0].Width + gridPlacement.Columns[colIndex + 1].Width * colIndex - gridPlacement.HorizontalScrollingOffset + 2;
+                    cmb.Top = gridPlacement.ColumnHeadersHeight + gridPlacement.RowTemplate.Height * availableExamRooms.FindIndex(r => r.Name == roomName) - gridPlacement.VerticalScrollingOffset + 1;
                 }
             };
 
@@ -622,7 +619,7 @@ namespace DersProgrami
         /// </summary>
         private void ManageExamRoomsWindow()
         {
-            Form form = new Form
+            using Form form = new Form
             {
                 Text = "Mekan Yonetimi",
                 Width = 480,

@@ -104,9 +104,8 @@ namespace DersProgrami.Services
             sb.AppendLine("</body>");
             sb.AppendLine("</html>");
 
-            // A bare file name has no directory part, so the application's base directory is
-            // created instead, which already exists.
-            Directory.CreateDirectory(Path.GetDirectoryName(outputFilePath) ?? AppDomain.CurrentDomain.BaseDirectory);
+            // The full path gives a bare file name the current folder, where it is written.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputFilePath)) ?? AppDomain.CurrentDomain.BaseDirectory);
             // Encoding.UTF8 writes a byte order mark, which is consistent with the page's utf-8
             // meta tag.
             File.WriteAllText(outputFilePath, sb.ToString(), Encoding.UTF8);

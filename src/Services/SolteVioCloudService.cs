@@ -1,5 +1,6 @@
 using System.Text;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -156,7 +157,20 @@ namespace DersProgrami.Services
                     };
                 }
 
-                var parsed = ParseUpdateResponse(response.Content ?? string.Empty, currentVersion, baseUrl);
+                UpdateCheckResult parsed;
+                try
+                {
+                    parsed = ParseUpdateResponse(response.Content ?? string.Empty, currentVersion, baseUrl);
+                }
+                catch (JsonException)
+                {
+                    return new UpdateCheckResult
+                    {
+                        Success = false,
+                        Message = "Guncelleme yaniti okunamadi."
+                    };
+                }
+
                 parsed.Channel = channel;
                 if (!parsed.Success)
                 {
@@ -735,7 +749,7 @@ namespace DersProgrami.Services
             {
                 if (node.TryGetProperty(name, out var value)
                     && value.ValueKind == JsonValueKind.String
-                    && DateTime.TryParse(value.GetString(), out var parsed))
+                    && DateTime.TryParse(value.GetString(), null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed))
                 {
                     return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
                 }

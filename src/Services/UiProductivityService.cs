@@ -53,7 +53,8 @@ public static class UiProductivityService
             WriteInt($"Win.{key}.Y", b.Y);
             WriteInt($"Win.{key}.W", b.Width);
             WriteInt($"Win.{key}.H", b.Height);
-            WriteInt($"Win.{key}.State", (int)form.WindowState);
+            // A minimized window reopens in its normal state, so it does not seem to be missing.
+            WriteInt($"Win.{key}.State", (int)(form.WindowState == FormWindowState.Minimized ? FormWindowState.Normal : form.WindowState));
         };
     }
 

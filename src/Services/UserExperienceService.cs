@@ -182,6 +182,16 @@ namespace DersProgrami.Services
                 }
             }, cts.Token);
 
+            // The close box acts as cancel: the dialog stays open until the work returns.
+            dialog.FormClosing += (_, e) =>
+            {
+                if (!task.IsCompleted)
+                {
+                    cts.Cancel();
+                    e.Cancel = true;
+                }
+            };
+
             // Closing waits until the dialog is shown, so a task that finishes early cannot close
             // a form that is not yet displayed.
             dialog.Shown += async (_, _) =>
@@ -345,10 +355,10 @@ namespace DersProgrami.Services
             if (!File.Exists(FavoriteFiltersPath))
                 return new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
             var json = File.ReadAllText(FavoriteFiltersPath, Encoding.UTF8);
-            // A deserialized dictionary does not keep the case-insensitive comparer used for a
-            // missing file, so key matching differs after the first save.
-            return JsonSerializer.Deserialize<Dictionary<string, string>>(json)
-                   ?? new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+            // A deserialized dictionary has no comparer of its own, so it is copied into a
+            // case-insensitive one, as for a missing file.
+            return new Dictionary<string, string>(JsonSerializer.Deserialize<Dictionary<string, string>>(json)
+                   ?? new Dictionary<string, string>(), StringComparer.CurrentCultureIgnoreCase);
         }
 
         private void SaveFavoriteFilters(Dictionary<string, string> map)

@@ -35,6 +35,23 @@ namespace DersProgrami.Tests
         }
 
         [Fact]
+        public void CardLeftInDarkMode_KeepsTheDarkColours()
+        {
+            TestData.Reset();
+            var settings = DataService.Instance.AppSettings;
+            settings.UseDarkMode = true;
+            DataService.Instance.AppSettings = settings;
+            using var form = new AyarlarForm();
+            var card = ((List<Panel>)typeof(AyarlarForm).GetField("cards", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form))[0];
+            var surface = card.Controls.OfType<Panel>().Single(p => Equals(p.Tag, "CardSurface"));
+
+            TestData.Call(card, "OnMouseEnter", EventArgs.Empty);
+            TestData.Call(card, "OnMouseLeave", EventArgs.Empty);
+
+            Assert.Equal(Color.FromArgb(37, 43, 53).ToArgb(), surface.BackColor.ToArgb());
+        }
+
+        [Fact]
         public void ConsistencyCheckFindsStudentInMissingClass()
         {
             TestData.Reset();

@@ -42,7 +42,7 @@ namespace DersProgrami.Tests
         }
 
         private static Func<Uri, (int, byte[])> Manifest(string sha) => url => url.AbsolutePath == "/api/client/update-manifest"
-            ? (200, Encoding.UTF8.GetBytes($"{{\"latestVersion\":\"9.0.0\",\"downloadUrl\":\"{url.GetLeftPart(UriPartial.Authority)}/downloads/Setup-9.0.0.exe\",\"packageSha256\":\"{sha}\",\"packageSizeBytes\":{Package.Length}}}"))
+            ? (200, Encoding.UTF8.GetBytes($"{{\"latestVersion\":\"9.0.0\",\"downloadUrl\":\"{url.GetLeftPart(UriPartial.Authority)}/downloads/Setup-9.0.0.exe\",\"packageSha256\":\"{sha}\",\"packageSizeBytes\":{Package.Length},\"publishedAtUtc\":\"2026-03-01T08:00:00Z\"}}"))
             : url.AbsolutePath == "/downloads/Setup-9.0.0.exe" ? (200, Package) : (404, Array.Empty<byte>());
 
         private static string Sha(byte[] data)
@@ -61,6 +61,7 @@ namespace DersProgrami.Tests
             Assert.True(check.Success, check.Message);
             Assert.True(check.IsUpdateAvailable);
             Assert.Equal("9.0.0", check.LatestVersion);
+            Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc), check.PublishedAtUtc);
 
             var download = await SolteVioCloudService.Instance.DownloadUpdateInstallerAsync(check);
             Assert.True(download.Success, download.Message);
@@ -94,6 +95,18 @@ namespace DersProgrami.Tests
             Assert.False(check.Success);
             Assert.Contains("HTTPS", check.Message);
             Assert.Equal(0, requests);
+        }
+
+        [Fact]
+        public async Task PageInsteadOfManifestIsAFailedCheck()
+        {
+            TestData.Reset();
+            using var listener = Serve(_ => (200, Encoding.UTF8.GetBytes("<html><body>Bakımda</body></html>")));
+
+            var check = await SolteVioCloudService.Instance.CheckForUpdateAsync("1.0.0");
+
+            Assert.False(check.Success);
+            Assert.Equal("Guncelleme yaniti okunamadi.", check.Message);
         }
 
         [Fact]

@@ -126,6 +126,39 @@ namespace DersProgrami.Tests
                     : hours.Contains(h) ? "10-A &amp; B Kimya<span class=\"room\">Mekan: &lt;Lab-2&gt;</span>" : "-");
                 Assert.Equal(new[] { (h + 1).ToString() }.Concat(expected), rows[h]);
             }
+
+            // A bare file name is written to the current folder.
+            var previous = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(path);
+            try
+            {
+                HtmlExportService.ExportTeacherWeeklySchedule("Ayşe Yılmaz", cells, 6, null, "ayse-kisa.html");
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previous;
+            }
+
+            Assert.Equal(File.ReadAllText(path), File.ReadAllText(Path.Combine(TestData.Folder, "reports", "ayse-kisa.html")));
+        }
+
+        [Fact]
+        public void ProgressDialogClosedByItsCloseBox_CancelsAndWaitsForTheWork()
+        {
+            var finished = false;
+            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Deneme İşlemi")?.Close();
+            timer.Start();
+
+            var completed = UserExperienceService.Instance.RunWithCancellableProgress(null, "Deneme İşlemi", token =>
+            {
+                token.WaitHandle.WaitOne(5000);
+                finished = true;
+            });
+            timer.Stop();
+
+            Assert.False(completed);
+            Assert.True(finished);
         }
     }
 }

@@ -161,6 +161,7 @@ namespace DersProgrami.Tests
             var step = 0;
             var ticks = 0;
             var warnings = new List<string>();
+            string? dayTwoHeader = null;
             using var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
@@ -182,6 +183,7 @@ namespace DersProgrami.Tests
                     var rooms = controls.OfType<CheckedListBox>().Single();
                     var grid = controls.OfType<DataGridView>().Single();
                     var cells = grid.Controls.OfType<ComboBox>().ToList();
+                    dayTwoHeader ??= grid.Columns[3].HeaderText;
                     var sportsHall = Enumerable.Range(0, rooms.Items.Count).Single(i => rooms.Items[i].ToString().StartsWith("Spor Salonu"));
                     var slots = cells.Count / rooms.Items.Count;
                     cells[sportsHall * slots].SelectedItem = "Matematik";
@@ -199,10 +201,31 @@ namespace DersProgrami.Tests
             timer.Stop();
 
             Assert.Equal(new[] { "Mekan Filtreleme", "Kapasite Yetersiz", "Başarılı" }, warnings);
+            // Day 2 repeats the first start time of day 1; the exam lasts the 120-minute default.
+            Assert.Equal("Oturum 3\nGün 2 09:00-11:00", dayTwoHeader);
             var plans = Field<List<ExamSeatPlan>>(form, "ExamPlans");
             Assert.Equal(5, plans.Count);
             Assert.All(plans, p => Assert.Equal("Spor Salonu", p.ClassRoom));
             Assert.Equal(1, plans.Count(p => p.ExamName.EndsWith("Edebiyat - Oturum 2")));
+        }
+
+        [Fact]
+        public void FavouriteFilter_SavedAgainInOtherCase_ReplacesTheFirst()
+        {
+            TestData.Reset();
+            DataService.Instance.Lessons = new List<Lesson> { new() { Name = "Matematik", GradeLevel = "9" } };
+            using var form = new SinavForm();
+            form.Show();
+            IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+            var button = All(form).OfType<Button>().Single(b => b.Text == "Favori Kaydet");
+            var filter = button.Parent.Parent.Controls.OfType<TextBox>().Single();
+
+            filter.Text = "Mat";
+            button.PerformClick();
+            filter.Text = "mat";
+            button.PerformClick();
+
+            Assert.Equal(new object[] { "Mat" }, button.Parent.Controls.OfType<ComboBox>().Single().Items.Cast<object>());
         }
 
         [Fact]
