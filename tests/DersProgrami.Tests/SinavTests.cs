@@ -162,6 +162,8 @@ namespace DersProgrami.Tests
             var ticks = 0;
             var warnings = new List<string>();
             string? dayTwoHeader = null;
+            var scrolled = 0;
+            var moves = new List<int>();
             using var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
@@ -183,7 +185,18 @@ namespace DersProgrami.Tests
                     var rooms = controls.OfType<CheckedListBox>().Single();
                     var grid = controls.OfType<DataGridView>().Single();
                     var cells = grid.Controls.OfType<ComboBox>().ToList();
-                    dayTwoHeader ??= grid.Columns[3].HeaderText;
+                    if (step == 0)
+                    {
+                        dayTwoHeader = grid.Columns[3].HeaderText;
+                        // A low grid scrolls its rows with the wheel; each room's boxes move with its row.
+                        var tops = cells.Where((c, i) => i % 600 == 0).Select(c => c.Top).ToList();
+                        grid.Height = 60;
+                        grid.Refresh();
+                        Application.DoEvents();
+                        TestData.Call(grid, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 30, -120));
+                        scrolled = grid.VerticalScrollingOffset;
+                        moves = cells.Where((c, i) => i % 600 == 0).Select((c, i) => tops[i] - c.Top).ToList();
+                    }
                     var sportsHall = Enumerable.Range(0, rooms.Items.Count).Single(i => rooms.Items[i].ToString().StartsWith("Spor Salonu"));
                     var slots = cells.Count / rooms.Items.Count;
                     cells[sportsHall * slots].SelectedItem = "Matematik";
@@ -203,6 +216,8 @@ namespace DersProgrami.Tests
             Assert.Equal(new[] { "Mekan Filtreleme", "Kapasite Yetersiz", "Başarılı" }, warnings);
             // Day 2 repeats the first start time of day 1; the exam lasts the 120-minute default.
             Assert.Equal("Oturum 3\nGün 2 09:00-11:00", dayTwoHeader);
+            Assert.True(scrolled > 0);
+            Assert.Equal(new[] { scrolled, scrolled, scrolled }, moves);
             var plans = Field<List<ExamSeatPlan>>(form, "ExamPlans");
             Assert.Equal(5, plans.Count);
             Assert.All(plans, p => Assert.Equal("Spor Salonu", p.ClassRoom));
