@@ -386,9 +386,12 @@ namespace DersProgrami
                         continue;
                     }
 
-                    // The lookup ignores case and takes the first catalog entry with that name, so
-                    // lessons with the same name in different sections collapse to one.
-                    Lesson? lessonDefinition = lessonCatalog.FirstOrDefault(d => string.Equals(d.Name, selectedLessonName, StringComparison.CurrentCultureIgnoreCase));
+                    // The lookup ignores case and prefers the catalog entry of the room's grade, so a
+                    // lesson taught in several grades keeps the grade its box was offered for; a room
+                    // of any grade takes the first entry with that name.
+                    string? roomGrade = availableExamRooms.FirstOrDefault(r => r.Name == roomName)?.GradeLevel;
+                    Lesson? lessonDefinition = lessonCatalog.FirstOrDefault(d => string.Equals(d.Name, selectedLessonName, StringComparison.CurrentCultureIgnoreCase) && d.Section == roomGrade)
+                        ?? lessonCatalog.FirstOrDefault(d => string.Equals(d.Name, selectedLessonName, StringComparison.CurrentCultureIgnoreCase));
                     if (lessonDefinition != null)
                     {
                         if (!selectedLessonsByLevel.ContainsKey(slotIndex))

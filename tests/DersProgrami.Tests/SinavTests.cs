@@ -225,6 +225,51 @@ namespace DersProgrami.Tests
         }
 
         [Fact]
+        public void PlacementWindow_ALessonOfSeveralGradesKeepsTheGradeOfItsRoom()
+        {
+            TestData.Reset();
+            var dataService = DataService.Instance;
+            dataService.Classes = new List<ClassRoom> { new() { Name = "9-A", StudentCount = 2, GradeLevel = "9" }, new() { Name = "10-A", StudentCount = 2, GradeLevel = "10" } };
+            dataService.Students = Students(("9-A", 2), ("10-A", 2));
+            dataService.Lessons = new List<Lesson> { new() { Name = "Matematik", GradeLevel = "9" }, new() { Name = "Matematik", GradeLevel = "10" } };
+            var earlier = Application.OpenForms.Cast<Form>().ToList();
+            using var form = new SinavForm();
+            form.Show();
+
+            // Each class room offers its own grade's Matematik; the box for class rooms is unticked.
+            var messages = new List<string>();
+            var ticks = 0;
+            var clicked = false;
+            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var open = Application.OpenForms.Cast<Form>().Except(earlier).Where(f => f != form).ToList();
+                var dialog = open.FirstOrDefault(f => f.Text == "Ders Yerleştirme");
+                var message = open.FirstOrDefault(f => f != dialog && f.Visible);
+                if (++ticks > 600 || message != null)
+                {
+                    messages.Add(message?.Text ?? "zaman aşımı");
+                    open.Where(f => f != dialog || ticks > 600).ToList().ForEach(f => f.Close());
+                }
+                else if (dialog != null && !clicked)
+                {
+                    clicked = true;
+                    dialog.Controls.OfType<CheckBox>().Single().Checked = false;
+                    var button = dialog.Controls.OfType<Button>().Single();
+                    button.BeginInvoke(new Action(button.PerformClick));
+                }
+            };
+            timer.Start();
+            TestData.Call(form, "ListLessonPlacementWindow");
+            timer.Stop();
+
+            Assert.Equal(new[] { "Başarılı" }, messages);
+            var plans = Field<List<ExamSeatPlan>>(form, "ExamPlans");
+            Assert.Equal(4, plans.Count);
+            Assert.All(plans, p => Assert.Equal(p.OriginalClass, p.ClassRoom));
+        }
+
+        [Fact]
         public void FavouriteFilter_SavedAgainInOtherCase_ReplacesTheFirst()
         {
             TestData.Reset();
