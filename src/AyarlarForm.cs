@@ -178,11 +178,11 @@ namespace DersProgrami
                     return;
                 }
 
-                card.BackColor = hover ? Color.FromArgb(112, 174, 232) : Color.FromArgb(160, 198, 232);
-                surface.BackColor = hover ? Color.FromArgb(230, 242, 255) : Color.FromArgb(241, 248, 255);
-                accent.BackColor = hover ? Color.FromArgb(15, 112, 204) : Color.FromArgb(58, 136, 214);
-                lblBadge.BackColor = hover ? Color.FromArgb(206, 227, 249) : Color.FromArgb(227, 238, 250);
-                lblOpenHint.Text = hover ? "Kartı açmak için tıkla  >" : "Kartı aç  >";
+                card.BackColor = Color.FromArgb(112, 174, 232);
+                surface.BackColor = Color.FromArgb(230, 242, 255);
+                accent.BackColor = Color.FromArgb(15, 112, 204);
+                lblBadge.BackColor = Color.FromArgb(206, 227, 249);
+                lblOpenHint.Text = "Kartı açmak için tıkla  >";
             }
 
             card.MouseEnter += (_, _) => AnimateCard(true);
